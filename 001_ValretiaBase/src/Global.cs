@@ -115,6 +115,10 @@ namespace Valretia.Base
             ds.Dispose();
             return s;
         }
+        public static void ReStatistics()
+        {
+            ReStatistics(true);
+        }
         public static void ReStatistics(bool CountAttach)
         {
             // Category, article, comment and guestbook counts are subqueries evaluated inside this

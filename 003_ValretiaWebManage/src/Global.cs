@@ -12,7 +12,7 @@ using Valretia.Base;
 
 namespace Valretia.Web.Manage
 {
-	public class Global
+	public class Global : Valretia.Base.Global
 	{
 		public static long CheckManager()
 		{

@@ -6,7 +6,7 @@ namespace Valretia.Web.Usual
     /// <summary>
     /// 全局处理类
     /// </summary>
-    public class Global
+    public class Global : Valretia.Base.Global
     {
         /// <summary>
         /// 初始化 Handle
