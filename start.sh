@@ -42,6 +42,7 @@ http {
     listen 127.0.0.1:$PORT;
     root $WEBROOT;
     location ~ ^/(Theme|Common/Skin|Attach)/ { try_files \$uri =404; }
+    location ~ ^/(App_Data|bin)/ { return 403; }
     location / {
       include /etc/nginx/fastcgi_params;
       fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
