@@ -122,9 +122,7 @@ namespace Valretia.Web.Manage
                 R += "<form method=\"post\">\n";
                 R += "<ul>\n";
                 R += "<li><span>网站别名</span><input type=\"text\" name=\"SettingCaption\" value=\"" + SettingCaption + "\" size=\"30\" class=\"cssInput\" />网站的名称</li>\n";
-                // The field is named "SettingURl" but the save branch reads POST("SettingURL"), so
-                // an edited URL arrives only if POST matches names without regard to case.
-                R += "<li><span>URL</span><input type=\"text\" name=\"SettingURl\" value=\"" + SettingURL + "\" size=\"30\" class=\"cssInput\" />本系统的绝对访问地址，需加 http:// 协议且不可在最后加“/”</li>\n";
+                R += "<li><span>URL</span><input type=\"text\" name=\"SettingURL\" value=\"" + SettingURL + "\" size=\"30\" class=\"cssInput\" />本系统的绝对访问地址，需加 http:// 协议且不可在最后加“/”</li>\n";
                 R += "<li><span>备案号</span><input type=\"text\" name=\"SettingICP\" value=\"" + SettingICP + "\" size=\"20\" class=\"cssInput\" />信息产业部审批的正式 ICP 号码</li>\n";
                 R += "<li><span>简介</span><input type=\"text\" name=\"SettingExplain\" value=\"" + SettingExplain + "\" size=\"50\" class=\"cssInput\" />网站的说明介绍</li>\n";
                 R += "<li><span>关键字</span><input type=\"text\" name=\"SettingKeywords\" value=\"" + SettingKeywords + "\" size=\"50\" class=\"cssInput\" />搜索关键字，用半角“,”分割</li>\n";
