@@ -131,6 +131,8 @@ namespace Valretia.Base
                 SQLString += ",[AttachCount] = " + Function.Intval( Function.ExecuteScalar("SELECT COUNT(*) FROM [" + Global.TableName_Attach + "]").ToString() );
             }
             SQLString += ",[GuestBookCount] = (SELECT COUNT(*) FROM [" + Global.TableName_GuestBook + "])";
+            // Each category's own article count, which its list and the side list show.
+            SQLString += ";UPDATE [" + Global.TableName_Category + "] SET [ArticleCount] = (SELECT COUNT(*) FROM [" + Global.TableName_Article + "] WHERE [Category] = [" + Global.TableName_Category + "].[ID])";
             Function.ExecuteNonQuery(SQLString);
         }
     }

@@ -235,11 +235,11 @@ namespace Valretia.Web.Manage
                 //*****************************
                 if (Function.Intval(Function.ExecuteScalar("SELECT COUNT(*) FROM [" + Global.TableName_Article + "] WHERE" + (articleID == 0 ? "" : " [ID] <> " + articleID + " AND") + " [Caption] = '" + Function.HTMLEncode(postArticleCaption) + "'").ToString()) > 0)
                 {
-                    divMessage += "此文章已经存在。\\n";
+                    divMessage += "<li><span>&nbsp;</span>此文章已经存在。</li>\n";
                 }
                 if (Function.Intval(Function.ExecuteScalar("SELECT COUNT(*) FROM [" + Global.TableName_Article + "] WHERE" + (articleID == 0 ? "" : " [ID] <> " + articleID + " AND") + " [Label] = '" + Function.HTMLEncode(postArticleLabel) + "'").ToString()) > 0)
                 {
-                    divMessage += "地址标签已经存在。\\n";
+                    divMessage += "<li><span>&nbsp;</span>地址标签已经存在。</li>\n";
                 }
                 //*****************************
                 if (divMessage != "")

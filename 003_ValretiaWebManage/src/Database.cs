@@ -69,6 +69,7 @@ namespace Valretia.Web.Manage
 
                         try
                         {
+                            Valretia.Base.Global.ReStatistics();
                             Global.OperateMessage("成功重新统计了统计表数据");
                             Result += "<li><span><a onClick=\"javascript:Back();\">返回</a></span>统计数量成功。</li>\n";
                         }

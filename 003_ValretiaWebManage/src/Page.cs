@@ -201,8 +201,9 @@ namespace Valretia.Web.Manage
                 Result += "</form>\n";
 
                 Result += "<div class=\"Pages\">" + Function.GetPages(Function.Intval(Function.ExecuteScalar("SELECT COUNT(*) FROM [" + Valretia.Base.Global.TableName_Page + "]").ToString()), PageNumber, PageSize, "?Action=Page&amp;Page={P}") + "</div>\n";
-                Result += "</div>\n";
             }
+
+            Result += "</div>\n";
 
             return Result;
         }
