@@ -23,13 +23,14 @@ namespace Valretia.Tests
         public readonly string WebRoot;
         public readonly string BaseUrl;
         private readonly Process server;
+        private readonly string work;
 
         public SiteFixture()
         {
             Root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(Root, "start.sh")))
                 Root = Path.GetDirectoryName(Root.TrimEnd('/'));
-            string work = Path.Combine(Path.GetTempPath(), "valretia-test-" + Guid.NewGuid().ToString("N"));
+            work = Path.Combine(Path.GetTempPath(), "valretia-test-" + Guid.NewGuid().ToString("N"));
             WebRoot = Path.Combine(work, "web");
             Copy(Path.Combine(Root, "002_ValretiaPage"), WebRoot);
             int port = FreePort();
@@ -99,6 +100,7 @@ namespace Valretia.Tests
         {
             Process.Start("kill", "-TERM " + server.Id).WaitForExit();
             server.WaitForExit(20000);
+            Directory.Delete(work, true);
         }
     }
 
