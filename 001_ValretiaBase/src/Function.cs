@@ -137,7 +137,8 @@ namespace Valretia.Base
                 }
                 else if (open.LastIndexOf(name) >= 0)
                 {
-                    open.RemoveRange(open.LastIndexOf(name), open.Count - open.LastIndexOf(name));
+                    int at = open.LastIndexOf(name);
+                    open.RemoveRange(at, open.Count - at);
                 }
             }
             for (int i = open.Count - 1; i >= 0; i--)
@@ -167,7 +168,8 @@ namespace Valretia.Base
         {
             // Links to the first and last page, and to up to four pages on each side of the
             // current one, which is marked and not linked.
-            long count = Math.Max(1, (total + Math.Max(1, pageSize) - 1) / Math.Max(1, pageSize));
+            pageSize = Math.Max(1, pageSize);
+            long count = Math.Max(1, (total + pageSize - 1) / pageSize);
             page = Math.Min(Math.Max(1, page), count);
             string ret = "<span class=\"PageCount\">" + page + "/" + count + "</span>";
             for (long i = 1; i <= count; i++)
@@ -199,7 +201,8 @@ namespace Valretia.Base
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < length; i++)
             {
-                sb.Append((letters + (i > 0 ? "0123456789" : ""))[random.Next(letters.Length + (i > 0 ? 10 : 0))]);
+                string chars = i == 0 ? letters : letters + "0123456789";
+                sb.Append(chars[random.Next(chars.Length)]);
             }
             return sb.ToString();
         }
