@@ -167,7 +167,7 @@ namespace Valretia.Tests
         public void OperateLogListsAndClears()
         {
             Browser b = new Browser(site).Admin();
-            Assert.Contains("成功登录后台", b.Get(M + "?Action=OperateLog"));
+            Assert.Contains("[admin] 成功登录后台", b.Get(M + "?Action=OperateLog"));
             Assert.Contains("已删除所选的安全信息。", b.Post(M + "?Action=OperateLog", "Delete", "清空全部"));
             Assert.Equal("清除了所有已纪录的安全日志", site.Sql("SELECT [Message] FROM [OperateLog];"));
         }

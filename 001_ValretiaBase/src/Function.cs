@@ -39,7 +39,8 @@ namespace Valretia.Base
         public static void CookieSet(string name, string value, int days)
         {
             // Values are URL-encoded so that Chinese text survives; one path serves the admin
-            // area and the public pages alike. No days gives a session cookie.
+            // area and the public pages alike. No days gives a session cookie. The request's
+            // cookies take it as well, so that the rest of this request reads the new value.
             HttpCookie cookie = new HttpCookie(name, HttpUtility.UrlEncode(value ?? ""));
             cookie.Path = Global.ConfigAppPath;
             if (days > 0)
@@ -47,6 +48,7 @@ namespace Valretia.Base
                 cookie.Expires = DateTime.Now.AddDays(days);
             }
             HttpContext.Current.Response.Cookies.Set(cookie);
+            HttpContext.Current.Request.Cookies.Set(cookie);
         }
         public static string SessionGet(string name)
         {
