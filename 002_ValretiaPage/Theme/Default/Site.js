@@ -8,7 +8,7 @@ function Ajax(url, data, done) {
 function Fields(form) {
 	var a = [];
 	for (var i = 0; i < form.elements.length; i++)
-		if (form.elements[i].name) a.push(form.elements[i].name + "=" + encodeURIComponent(form.elements[i].value));
+		if (form.elements[i].name) a.push(form.elements[i].name + "=" + encodeURIComponent(form.elements[i].value.replace(/\r?\n/g, "\r\n")));
 	return a.join("&");
 }
 function Put(id, html) {
