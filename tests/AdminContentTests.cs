@@ -231,6 +231,23 @@ namespace Valretia.Tests
         }
 
         [Fact]
+        public void TagRenameAndDeleteTouchOnlyTheWholeItem()
+        {
+            Browser b = new Browser(site).Admin();
+            string t = Name(), other = "z" + t, c = Name(), renamed = Name(), comma = Name() + ",逗号", quote = Name() + "'s", stored = quote.Replace("'", "&#39;");
+            string article = Article(b, Category(b), other + "," + c + "," + t, Name());
+            Assert.Contains("标签设置成功", b.Post(M + "Tag&Name=" + t, "TagName", renamed, "Submit", "确认提交"));
+            Assert.Equal(other + "," + c + "," + renamed, site.Sql("SELECT Tag FROM Article WHERE ID = " + article + ";"));
+            Assert.Contains("删除标签成功", b.Post(M + "Tag", "SelectBox", Uri.EscapeDataString(renamed), "Delete", "删除所选"));
+            Assert.Equal(other + "," + c, site.Sql("SELECT Tag FROM Article WHERE ID = " + article + ";"));
+            Assert.Contains("标签设置成功", b.Post(M + "Tag&Name=" + c, "TagName", comma, "Submit", "确认提交"));
+            Assert.Contains("标签设置成功", b.Post(M + "Tag", "TagName", quote, "Submit", "确认提交"));
+            Assert.Contains("value=\"" + stored + "\"", b.Get(M + "Tag&Name=" + Uri.EscapeDataString(stored)));
+            Assert.Contains("删除标签成功", b.Post(M + "Tag", "SelectBox", Uri.EscapeDataString(comma), "SelectBox", Uri.EscapeDataString(stored), "Delete", "删除所选"));
+            Assert.Equal(other + "|0", site.Sql("SELECT (SELECT Tag FROM Article WHERE ID = " + article + "), (SELECT COUNT(*) FROM Tag WHERE Name IN ('" + comma + "','" + stored + "'));"));
+        }
+
+        [Fact]
         public void CommentIsVerifiedUnverifiedRepliedAndDeleted()
         {
             Browser b = new Browser(site).Admin();

@@ -26,7 +26,7 @@ namespace Valretia.Base
                             // Hash signs are removed before storing, so "a#b" is saved as "ab".
                             string tagN = a.Replace("#","");
                             //插入到数据表
-                            if ((Int64)Function.ExecuteScalar("SELECT COUNT(*) FROM [" + Global.TableName_Tag + "] WHERE [Name] = '" + SqlLiteral(tagN) + "'") == 0)
+                            if (Function.Intval(Function.ExecuteScalar("SELECT COUNT(*) FROM [" + Global.TableName_Tag + "] WHERE [Name] = '" + SqlLiteral(tagN) + "'").ToString()) == 0)
                             {
                                 // A new tag starts with the number of articles already listing it,
                                 // not zero.
@@ -42,6 +42,8 @@ namespace Valretia.Base
             }
             catch
             {
+                // The caller shows the failure instead of reporting the tags as saved.
+                throw;
             }
         }
         public static void Delete(string[] tagName)
@@ -65,9 +67,9 @@ namespace Valretia.Base
                         }
                         else
                         {
-                            // Both ",name" and "name," are stripped; for "a,b,c" with b removed
-                            // the first replace gives "a,c", and the second finds nothing more.
-                            SQLString += "UPDATE [" + Global.TableName_Article + "] SET [Tag] = '" + dr["Tag"].ToString().Replace(Function.HTMLEncode(s) + ",", "").Replace("," + Function.HTMLEncode(s), "").Replace("'", "''") + "' WHERE [ID] = " + dr["ID"].ToString() + ";";
+                            // Only the whole item goes: with commas around the list, ",b," in
+                            // ",a,b,c," becomes "," and the trim gives "a,c", while "ab" stays.
+                            SQLString += "UPDATE [" + Global.TableName_Article + "] SET [Tag] = '" + ("," + dr["Tag"].ToString() + ",").Replace("," + Function.HTMLEncode(s) + ",", ",").Trim(',').Replace("'", "''") + "' WHERE [ID] = " + dr["ID"].ToString() + ";";
                         }
                     }
                     ds.Dispose();
@@ -76,6 +78,8 @@ namespace Valretia.Base
             }
             catch
             {
+                // The caller shows the failure instead of reporting the deletion as done.
+                throw;
             }
         }
         public static void Update(string oldName, string newName)
@@ -96,9 +100,9 @@ namespace Valretia.Base
                     }
                     else
                     {
-                        // Renaming middle, first or last items: "x,old,y" becomes "x,new,y" after
-                        // the first replace, so the second has no match.
-                        SQLString += "UPDATE [" + Global.TableName_Article + "] SET [Tag] = '" + dr["Tag"].ToString().Replace(Function.HTMLEncode(oldName) + ",", Function.HTMLEncode(newName) + ",").Replace("," + Function.HTMLEncode(oldName), "," + Function.HTMLEncode(newName)).Replace("'", "''") + "' WHERE [ID] = " + dr["ID"].ToString() + ";";
+                        // Renaming middle, first or last items, whole items only: with commas
+                        // around the list, ",old," becomes ",new," and "xold" stays.
+                        SQLString += "UPDATE [" + Global.TableName_Article + "] SET [Tag] = '" + ("," + dr["Tag"].ToString() + ",").Replace("," + Function.HTMLEncode(oldName) + ",", "," + Function.HTMLEncode(newName) + ",").Trim(',').Replace("'", "''") + "' WHERE [ID] = " + dr["ID"].ToString() + ";";
                     }
                 }
                 ds.Dispose();
@@ -106,6 +110,8 @@ namespace Valretia.Base
             }
             catch
             {
+                // The caller shows the failure instead of reporting the rename as done.
+                throw;
             }
         }
         public static int Count()

@@ -17,13 +17,14 @@ namespace Valretia.Web.Manage
             // button posts only its own name when clicked.
             if (Function.POST("Delete")!="") {
                 Result += "<ul>\n";
-                // The list writes each checkbox value URL-encoded, so it is decoded here before
-                // being split into names on commas.
-                string SelectBox = HttpContext.Current.Server.UrlDecode(Function.POST("SelectBox"));
+                // The list writes each checkbox value URL-encoded, so the values are split on
+                // commas first and each is then decoded, a comma in a name included, back to the
+                // plain name that Delete encodes.
+                string SelectBox = Function.POST("SelectBox");
                 try {
                     // Statistics and the log message run only if Delete does not throw; on failure
                     // the exception text is shown instead.
-                    Valretia.Base.TagOperate.Delete(SelectBox.Split(new char[] {','}));
+                    Valretia.Base.TagOperate.Delete(Array.ConvertAll(SelectBox.Split(new char[] {','}), s => Function.HTMLDecode(HttpContext.Current.Server.UrlDecode(s))));
                     Valretia.Base.Global.ReStatistics(false);
                     Global.OperateMessage("成功删除了所选标签");
                     Result += "<li><span><a onClick=\"javascript:Back();\">返回</a></span>删除标签成功。</li>\n";
@@ -60,8 +61,8 @@ namespace Valretia.Web.Manage
                             }
                             else {
                                 // When renaming, the whole text is used as one name, commas
-                                // included.
-                                Valretia.Base.TagOperate.Update(g_Name, TagName);
+                                // included; Name holds the stored, encoded form.
+                                Valretia.Base.TagOperate.Update(Function.HTMLDecode(g_Name), TagName);
                             }
                             Valretia.Base.Global.ReStatistics(false);
                             // The name is HTML-encoded because the log message may be shown as
@@ -116,7 +117,7 @@ namespace Valretia.Web.Manage
 
                     Result += "<h1><a name=\"TagPost\">标签设置</a></h1>\n";
                     Result += "<ul>\n";
-                    Result += "<li><span>标签名称</span><input type=\"text\" name=\"TagName\" value=\"" + HttpUtility.HtmlAttributeEncode(NowName) + "\" size=\"20\" class=\"cssInput\" />作为分类的标签名称</li>\n";
+                    Result += "<li><span>标签名称</span><input type=\"text\" name=\"TagName\" value=\"" + HttpUtility.HtmlAttributeEncode(Function.HTMLDecode(NowName)) + "\" size=\"20\" class=\"cssInput\" />作为分类的标签名称</li>\n";
                     Result += "<li><span>&nbsp;</span><input type=\"submit\" name=\"Submit\" value=\"确认提交\" class=\"cssButton Submit\" /><input type=\"reset\" value=\"重置\" class=\"cssButton Reset\" /></li>\n";
                     Result += "</ul>\n";
                     Result += "</form>\n";
