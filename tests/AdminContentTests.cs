@@ -201,6 +201,18 @@ namespace Valretia.Tests
         }
 
         [Fact]
+        public void CategoryBatchSavesEachRowAsPosted()
+        {
+            Browser b = new Browser(site).Admin();
+            string one = Category(b), two = Category(b), name = Name();
+            Assert.Contains("设置分类资料完毕", b.Post(M + "Category", "CategoryID", one, "CategorySorting", "3", "CategoryCaption", "甲, 乙" + name, "CategoryLabel", "a" + name,
+                "CategoryID", two, "CategorySorting", "4", "CategoryCaption", "丙" + name, "CategoryLabel", "b" + name, "Submit", "批量提交"));
+            Assert.Equal("甲, 乙" + name + "|a" + name + "|3\n丙" + name + "|b" + name + "|4", site.Sql("SELECT Caption, Label, Sorting FROM Category WHERE ID IN (" + one + "," + two + ") ORDER BY ID;"));
+            Assert.Contains("设置分类资料完毕", b.Post(M + "Category", "CategoryID", one, "CategorySorting", "5", "CategoryCaption", "丁" + name, "CategoryLabel", "", "Submit", "批量提交"));
+            Assert.Equal("丁" + name + "||5", site.Sql("SELECT Caption, Label, Sorting FROM Category WHERE ID = " + one + ";"));
+        }
+
+        [Fact]
         public void LotMoveMovesAllArticlesOfACategory()
         {
             Browser b = new Browser(site).Admin();

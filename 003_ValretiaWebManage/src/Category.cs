@@ -36,15 +36,15 @@ namespace Valretia.Web.Manage
                     string CategoryCaption = Function.POST("CategoryCaption");
                     string CategoryLabel = Function.POST("CategoryLabel");
 
-                    // The four fields arrive as comma-joined lists with one entry per rendered
-                    // row. All must be present, and the i-th entry of each list belongs to the
-                    // same category, so the row inputs must keep the same order.
-                    if (CategoryID != "" && CategorySorting != "" && CategoryCaption != "" && CategoryLabel != "")
+                    // The four fields arrive with one value per rendered row, taken apart as
+                    // posted so that a comma in a caption stays in it; the i-th value of each
+                    // belongs to the same category, so the row inputs must keep the same order.
+                    if (CategoryID != "")
                     {
-                        string[] CategoryIDList = CategoryID.Split(new char[1] { ',' });
-                        string[] CategorySortingList = CategorySorting.Split(new char[1] { ',' });
-                        string[] CategoryCaptionList = CategoryCaption.Split(new char[1] { ',' });
-                        string[] CategoryLabelList = CategoryLabel.Split(new char[1] { ',' });
+                        string[] CategoryIDList = HttpContext.Current.Request.Form.GetValues("CategoryID");
+                        string[] CategorySortingList = HttpContext.Current.Request.Form.GetValues("CategorySorting");
+                        string[] CategoryCaptionList = HttpContext.Current.Request.Form.GetValues("CategoryCaption");
+                        string[] CategoryLabelList = HttpContext.Current.Request.Form.GetValues("CategoryLabel");
 
                         for (int i = 0; i < CategoryIDList.Length; i++)
                         {
