@@ -22,7 +22,7 @@ namespace Valretia.Web.Manage
 			string Table_Member = Valretia.Base.Global.TableName_Member;
 			string Column_Member_ID = "ID";
 
-			return Function.Intval (Function.GetField (Table_Member, Column_Member_ID, "[UserName] = '" + SqlText (Function.HTMLEncode (sUserName)) + "' AND [Password] = '" + SqlText (Function.StringEncryption (sPassword)) + "'"));
+			return Function.Intval (Function.GetField (Table_Member, Column_Member_ID, "[UserName] = '" + SqlText (Function.HTMLEncode (sUserName)) + "' AND [Password] = '" + SqlText (sPassword) + "'"));
 		}
 
 		private static string SqlText (string value)
@@ -329,8 +329,10 @@ namespace Valretia.Web.Manage
 				string _Password = Function.POST ("ManagePassword");
 				string _VC = Function.POST ("ManageVC");
 
-				if (_VC != Function.SessionGet ("VerifyCode"))
+				// A code counts once: it is cleared here, so the next try needs a new image.
+				if (_VC == "" || _VC != Function.SessionGet ("VerifyCode"))
 					strErrors += "<li><span>&nbsp;</span>验证码不正确。</li>\n";
+				Function.SessionSet ("VerifyCode", "");
 
 				if (_Member=="")
 					strErrors += "<li><span>&nbsp;</span>管理员账号是必须的。</li>\n";
@@ -357,7 +359,8 @@ namespace Valretia.Web.Manage
 							if (tDataRow["Password"].ToString () == Function.StringEncryption (_Password))
 							{
 								Function.CookieSet ("Manager_UserName", tDataRow["UserName"].ToString ());
-								Function.CookieSet ("Manager_Password", _Password);
+								// The cookie holds the stored hash, never the password itself.
+								Function.CookieSet ("Manager_Password", tDataRow["Password"].ToString ());
 								Function.CookieSet ("Manager_UserLastEnter", tDataRow["LastEnter"].ToString ());
 								IsLogin = true;
 							}
@@ -633,20 +636,20 @@ namespace Valretia.Web.Manage
 						// 判断是否存在State ID
 						if (sStateID != "")
 						{
-							strReturn += "<script>window.parent.document.getElementById('" + sStateID + "').innerHTML+='<div>";
+							strReturn += "<script>window.parent.document.getElementById('" + HttpUtility.JavaScriptStringEncode (sStateID) + "').innerHTML+='<div>";
 
 							if (sEditorID != "")
 							{
-								strReturn += "<a href=\"javascript:AddHTML(\\'" + sEditorID + "\\',";
+								strReturn += "<a href=\"javascript:AddHTML(\\'" + LinkArgument (sEditorID) + "\\',";
 								if (CheckIsImage (sFileExtension))
-									strReturn += "GetImgHTML(\\'" + sURL + "\\')";
+									strReturn += "GetImgHTML(\\'" + LinkArgument (sURL) + "\\')";
 								else
-									strReturn += "GetFileHTML(\\'" + sURL + "\\', \\'点击下载此文件\\')";
-								strReturn += ");\">" + sFileName + "</a>";
+									strReturn += "GetFileHTML(\\'" + LinkArgument (sURL) + "\\', \\'点击下载此文件\\')";
+								strReturn += ");\">" + HttpUtility.JavaScriptStringEncode (HttpUtility.HtmlEncode (sFileName)) + "</a>";
 							}
 							else
 							{
-								strReturn += sFileName;
+								strReturn += HttpUtility.JavaScriptStringEncode (HttpUtility.HtmlEncode (sFileName));
 							}
 
 							strReturn += "</div>';</script>";
@@ -655,7 +658,7 @@ namespace Valretia.Web.Manage
 						Function.ExecuteNonQuery ("INSERT INTO [" + Valretia.Base.Global.TableName_Attach + "] ([FileName],[FilePath],[Publish]) VALUES ('" + SqlText (sFileName) + "','" + SqlText (sURL) + "','" + Function.GetNow() + "')");
 
 						// 文件上传成功
-						strReturn += "<script type=\"text/javascript\">alert('[" + sFileName + "] 上传成功！');</script>";
+						strReturn += "<script type=\"text/javascript\">alert('[" + HttpUtility.JavaScriptStringEncode (sFileName) + "] 上传成功！');</script>";
 					}
 					else
 					{
@@ -672,6 +675,12 @@ namespace Valretia.Web.Manage
 			strReturn += "</html>\n";
 
 			HttpContext.Current.Response.Write (strReturn);
+		}
+
+		// A value for a script string in a javascript: link, which the page's script string writes as HTML.
+		private static string LinkArgument (string value)
+		{
+			return HttpUtility.JavaScriptStringEncode (HttpUtility.HtmlAttributeEncode (HttpUtility.JavaScriptStringEncode (value).Replace ("%", "%25")));
 		}
 
 		private static bool CheckFileExt (string fileExt)
