@@ -190,5 +190,17 @@ namespace Valretia.Tests
             string answer = new Browser(site).Admin().Post(M + "?Action=Handle&Job=SelectTags", "Tag", tag.Substring(2));
             Assert.Contains("<a onClick=\"javascript:TagSelectInsert('" + tag + "');\">" + tag + "</a>", answer);
         }
+
+        [Fact]
+        public void SelectTagsHandsOnANameWithAQuote()
+        {
+            Browser b = new Browser(site).Admin();
+            string tag = "it's" + Unique();
+            Assert.Contains("标签设置成功", b.Post(M + "?Action=Tag", "TagName", tag, "Submit", "确认提交"));
+            string click = WebUtility.HtmlDecode(Regex.Match(b.Post(M + "?Action=Handle&Job=SelectTags", "Tag", tag), "onClick=\"([^\"]*)\"").Groups[1].Value);
+            Match call = Regex.Match(click, @"^javascript:TagSelectInsert\('((?:[^'\\]|\\.)*)'\);$");
+            Assert.True(call.Success, click);
+            Assert.Equal(tag, Regex.Unescape(call.Groups[1].Value));
+        }
     }
 }

@@ -77,9 +77,10 @@ namespace Valretia.Web.Manage
                             DataSet ds = Function.GetDS("SELECT * FROM [" + Valretia.Base.Global.TableName_Tag + "] WHERE [Name] LIKE '%" + EscapeQuotes(Function.HTMLEncode(Tag)) + "%' ORDER BY [ArticleCount] DESC", Valretia.Base.Global.TableName_Tag);
                             foreach (DataRow dr in ds.Tables[Valretia.Base.Global.TableName_Tag].Rows)
                             {
-                                // The tag name is placed in both the JavaScript argument and the
-                                // link text without escaping.
-                                R += "<a onClick=\"javascript:TagSelectInsert('" + dr["Name"].ToString() + "');\">" + dr["Name"].ToString() + "</a> \n";
+                                // Stored names are HTML-encoded, so the link text shows them as they
+                                // are; the script argument takes the plain name, escaped for the
+                                // string and the attribute.
+                                R += "<a onClick=\"javascript:TagSelectInsert('" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(Function.HTMLDecode(dr["Name"].ToString()))) + "');\">" + dr["Name"].ToString() + "</a> \n";
                             }
                             ds.Dispose();
                         }
