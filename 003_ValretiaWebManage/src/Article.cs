@@ -220,7 +220,7 @@ namespace Valretia.Web.Manage
                 {
                     divMessage += "<li><span>&nbsp;</span>标题是必须的。</li>\n";
                 }
-                if (postArticleLabel == "" || !Regex.IsMatch(postArticleLabel, @"^[a-zA-Z](.+?)$"))
+                if (postArticleLabel == "" || !Regex.IsMatch(postArticleLabel, @"^[a-zA-Z][a-zA-Z0-9_.-]*$"))
                 {
                     divMessage += "<li><span>&nbsp;</span>地址标签错误或为空。</li>\n";
                 }

@@ -37,7 +37,8 @@ namespace Valretia.Web.Manage
                         foreach (DataRow dr in ds.Tables[Global.TableName_Attach].Rows)
                         {
                             // 尝试删除物理地址的文件
-                            File.Delete(System.Web.HttpContext.Current.Server.MapPath(dr["FilePath"].ToString()));
+                            // A file that can't be deleted keeps its row, and the others go on.
+                            try { File.Delete(System.Web.HttpContext.Current.Server.MapPath(dr["FilePath"].ToString())); } catch { }
 
                             if (!File.Exists(System.Web.HttpContext.Current.Server.MapPath(dr["FilePath"].ToString())))
                             {

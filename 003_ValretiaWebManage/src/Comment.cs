@@ -69,7 +69,7 @@ namespace Valretia.Web.Manage
             {
                 strText += "<form method=\"post\">\n";
                 strText += "<ul>\n";
-                strText += "<li><span>相关文章</span><a href=\"../Article/" + (ArticleID != 0 ? ArticleLabel : ArticleID.ToString()) + ".aspx\">" + ArticleCaption + "</a></li>\n";
+                strText += "<li><span>相关文章</span><a href=\"../Article/" + (ArticleLabel != "" ? ArticleLabel : ArticleID.ToString()) + ".aspx\">" + ArticleCaption + "</a></li>\n";
                 strText += "<li><span><a href=\"" + LinkURL(URL, Mail) + "\" target=\"_blank\">" + HttpUtility.HtmlEncode(Author) + "</a></span>" + Content + "</li>\n";
                 strText += "<li><span>回复内容</span>" + Function.GetEditor("CommentReply", Function.HTMLEncode(Reply), "", "200", "Default", false) + "</li>\n";
                 strText += "<li><span>&nbsp;</span><input type=\"submit\" name=\"Submit\" value=\"确认回复\" class=\"cssButton Submit\" /><input type=\"reset\" value=\"重置\" class=\"cssButton Reset\" /></li>\n";

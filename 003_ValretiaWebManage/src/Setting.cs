@@ -133,10 +133,8 @@ namespace Valretia.Web.Manage
                 R += "<li><span>评论开关</span><input type=\"radio\" name=\"SettingCommentSwitch\" value=\"0\"" + (SettingCommentSwitch == 0 ? " checked=\"checked\"" : "")+" />关闭&nbsp;&nbsp;<input type=\"radio\" name=\"SettingCommentSwitch\" value=\"1\"" + (SettingCommentSwitch == 0 ? "" : " checked=\"checked\"") + " />打开</li>\n";
                 R += "<li><span>引用通告开关</span><input type=\"radio\" name=\"SettingTBSwitch\" value=\"0\"" + (SettingTBSwitch == 0 ? " checked=\"checked\"" : "") + " />关闭&nbsp;&nbsp;<input type=\"radio\" name=\"SettingTBSwitch\" value=\"1\"" + (SettingTBSwitch == 0 ? "" : " checked=\"checked\"") + " />打开</li>\n";
                 R += "<li><span>自动审核</span><input type=\"checkbox\" name=\"SettingAutoVerifyComment\" value=\"1\"" + (SettingAutoVerifyComment != 0 ? " checked=\"checked\"" : "") + " />评论与引用&nbsp;&nbsp;<input type=\"checkbox\" name=\"SettingAutoVerifyGuestBook\" value=\"1\"" + (SettingAutoVerifyGuestBook != 0 ? " checked=\"checked\"" : "") + " />留言本</li>\n";
-                // The "0" option reflects SettingClosure from the row read above, while the "1"
-                // option checks GetSetting("Closure"); both are checked only when the two sources
-                // agree.
-                R += "<li><span>状态</span><select name=\"SettingClosure\"><option value=\"0\"" + (SettingClosure == 0 ? " selected=\"selected\"" : "") + ">维护状态</option><option value=\"1\"" + ((Function.Intval(Valretia.Base.Global.GetSetting("Closure")) == 0) ? "" : " selected=\"selected\"") + ">正常运行</option></select>维护期间不统计访问数量</li>\n";
+                // Both options reflect SettingClosure from the row read above.
+                R += "<li><span>状态</span><select name=\"SettingClosure\"><option value=\"0\"" + (SettingClosure == 0 ? " selected=\"selected\"" : "") + ">维护状态</option><option value=\"1\"" + (SettingClosure == 0 ? "" : " selected=\"selected\"") + ">正常运行</option></select>维护期间不统计访问数量</li>\n";
                 R += "<li><span>&nbsp;</span><input type=\"submit\" name=\"Submit\" value=\"更新配置\" class=\"cssButton Submit\" /><input type=\"reset\" value=\"重置\" class=\"cssButton Reset\" /></li>\n";
                 R += "</ul>\n";
                 R += "</form>\n";
