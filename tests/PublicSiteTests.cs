@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml;
 using Xunit;
 
 namespace Valretia.Tests
@@ -292,6 +295,29 @@ namespace Valretia.Tests
             string js = Get("/JS.aspx?Category=" + c + "&Top=5&Cut=10&By=ID&Order=DESC&Author=1&Publish=1");
             Assert.Contains("document.writeln(\"<li><a href='", js);
             Assert.Contains("/Article/" + u + ".aspx'>脚本调用的文章标题" + u.Substring(0, 1) + "...</a><span class='Author'>admin</span><span class='Publish'>2020-10-01 00:00:00</span></li>\");", js);
+            Article(c, u + "q", "引&quot;号\\反", "2020-10-02 00:00:00");
+            string line = new Browser(site).Get("/JS.aspx?Category=" + c + "&Top=1&Cut=10&By=ID&Order=DESC").Split('\n')[0];
+            Match call = Regex.Match(line, @"^document\.writeln\(""((?:[^""\\]|\\.)*)""\);$");
+            Assert.True(call.Success, line);
+            Assert.Contains(">引&quot;号\\反</a>", Regex.Unescape(call.Groups[1].Value));
+        }
+
+        [Fact]
+        public void SitemapLinksATagAndAPageByWellFormedAddresses()
+        {
+            string u = U();
+            site.Sql("INSERT INTO [Tag] ([Name],[ArticleCount]) VALUES ('标 签" + u + "',1); INSERT INTO [Page] ([Caption],[Label],[Content],[Switch]) VALUES ('单页" + u + "','页 " + u + "','单页内容" + u + "',1);");
+            Article(0, u, "标签文" + u, "2020-06-01 00:00:00", tag: "标 签" + u);
+            XmlDocument xml = new XmlDocument();
+            xml.LoadXml(Get("/Sitemap.aspx"));
+            List<string> locs = new List<string>();
+            foreach (XmlNode loc in xml.GetElementsByTagName("loc"))
+            {
+                Assert.Matches(@"^http://[A-Za-z0-9\-._~:/?#\[\]@!$&'()*+,;=%]+$", loc.InnerText);
+                if (loc.InnerText.Contains(u)) locs.Add(loc.InnerText);
+            }
+            Assert.Contains("标签文" + u, Get(new Uri(locs.Find(l => l.Contains("/Tag/%"))).PathAndQuery));
+            Assert.Contains("单页内容" + u, Get(new Uri(locs.Find(l => l.Contains("/Page/%"))).PathAndQuery));
         }
 
         [Fact]

@@ -180,7 +180,7 @@ namespace Valretia.Web.Usual
 					EachPageNum,
 					Global.ConfigAppPath + (GetKey != "" ? 
 					"Search/" + HttpContext.Current.Server.UrlEncode(GetKey) + "_{P}.aspx" :
-					"Category/" + (GetCategoryLabel != "" ? GetCategoryLabel : CategoryID.ToString()) + "_{P}.aspx")
+					"Category/" + (GetCategoryLabel != "" ? HttpContext.Current.Server.UrlEncode(GetCategoryLabel) : CategoryID.ToString()) + "_{P}.aspx")
 				)
 			);
 			#endregion

@@ -24,7 +24,7 @@ namespace Valretia.Web.Usual
             long thisPage = 0;
             try
             {
-                thisPage = Function.Intval(Function.GET("Page"));
+                thisPage = pageNum;
             }
             catch
             {

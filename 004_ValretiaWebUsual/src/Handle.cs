@@ -83,7 +83,7 @@ namespace Valretia.Web.Usual
                                 {
                                     foreach (string strFilterItem in arrFilter)
                                     {
-                                        if (strContent.StartsWith(strFilterItem) || strContent.IndexOf(strFilterItem) > 0)
+                                        if (strFilterItem != "" && (strContent.StartsWith(strFilterItem) || strContent.IndexOf(strFilterItem) > 0))
                                         {
                                             isFilter = true;
                                             break;
@@ -173,7 +173,7 @@ namespace Valretia.Web.Usual
                             {
                                 foreach (string strFilterItem in arrFilter)
                                 {
-                                    if (strContent.StartsWith(strFilterItem) || strContent.IndexOf(strFilterItem) > 0)
+                                    if (strFilterItem != "" && (strContent.StartsWith(strFilterItem) || strContent.IndexOf(strFilterItem) > 0))
                                     {
                                         isFilter = true;
                                         break;

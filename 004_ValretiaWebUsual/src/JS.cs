@@ -26,10 +26,10 @@ namespace Valretia.Web.Usual
             string _TopBy = Function.GET("By");
             string _TopOrder = Function.GET("Order");
 
-            DataSet ds = Function.GetDS("SELECT * FROM [" + Global.TableName_Article + "]" + (_TopCategory != 0 ? " WHERE [Category] = " + _TopCategory.ToString() : "") + " ORDER BY [" + Function.HTMLEncode(_TopBy).Replace("]", "]]") + "]" + (string.Equals(_TopOrder, "ASC", StringComparison.OrdinalIgnoreCase) || string.Equals(_TopOrder, "DESC", StringComparison.OrdinalIgnoreCase) ? " " + _TopOrder : ""), 0, _TopCount, Global.TableName_Article);
+            DataSet ds = Function.GetDS("SELECT * FROM [" + Global.TableName_Article + "]" + (_TopCategory != 0 ? " WHERE [Category] = " + _TopCategory.ToString() : "") + " ORDER BY [" + Function.HTMLEncode(_TopBy != "" ? _TopBy : "ID").Replace("]", "]]") + "]" + (string.Equals(_TopOrder, "ASC", StringComparison.OrdinalIgnoreCase) || string.Equals(_TopOrder, "DESC", StringComparison.OrdinalIgnoreCase) ? " " + _TopOrder : ""), 0, _TopCount, Global.TableName_Article);
             foreach (DataRow dr in ds.Tables[Global.TableName_Article].Rows)
             {
-                strReturn += "document.writeln(\"<li><a href='" + _ConfigURL + "/Article/" + (dr["Label"].ToString() != "" ? dr["Label"].ToString() : dr["ID"].ToString()) + ".aspx'>" + Function.StringCut(Function.HTMLDecode(dr["Caption"].ToString()), int.Parse(_TopCut.ToString()), true) + "</a>" + (_TopAuthor != 0 ? "<span class='Author'>" + dr["Author"].ToString() + "</span>" : "") + (_TopPublish != 0 ? "<span class='Publish'>" + dr["Publish"].ToString() + "</span>" : "") + "</li>\");\n";
+                strReturn += "document.writeln(\"<li><a href='" + _ConfigURL + "/Article/" + (dr["Label"].ToString() != "" ? dr["Label"].ToString() : dr["ID"].ToString()) + ".aspx'>" + HttpUtility.JavaScriptStringEncode(Function.HTMLEncode(Function.StringCut(Function.HTMLDecode(dr["Caption"].ToString()), int.Parse(_TopCut.ToString()), true))) + "</a>" + (_TopAuthor != 0 ? "<span class='Author'>" + HttpUtility.JavaScriptStringEncode(dr["Author"].ToString()) + "</span>" : "") + (_TopPublish != 0 ? "<span class='Publish'>" + dr["Publish"].ToString() + "</span>" : "") + "</li>\");\n";
             }
             ds.Dispose();
 

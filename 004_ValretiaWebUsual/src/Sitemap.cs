@@ -42,7 +42,7 @@ namespace Valretia.Web.Usual
 			{
 				DataStr += "<url>\n";
 
-				DataStr += "<loc>" + URL + "/Article/" + Item["Label"].ToString() + ".aspx</loc>\n";
+				DataStr += "<loc>" + URL + "/Article/" + Function.URLEncode(Function.HTMLDecode(Item["Label"].ToString())) + ".aspx</loc>\n";
 				
 				try
 				{
@@ -109,7 +109,7 @@ namespace Valretia.Web.Usual
 			{
 				DataStr += "<url>\n";
 
-				DataStr += "<loc>" + URL + "/Tag/" + Item["Name"].ToString() + ".aspx</loc>\n";
+				DataStr += "<loc>" + URL + "/Tag/" + Function.URLEncode(Function.HTMLDecode(Item["Name"].ToString())) + ".aspx</loc>\n";
 				
 				DataStr += "<lastmod>" + System.DateTime.Now.ToString(DateFormat, DateTimeFormatInfo.InvariantInfo) + "</lastmod>\n";
 				
@@ -128,7 +128,7 @@ namespace Valretia.Web.Usual
 			{
 				DataStr += "<url>\n";
 
-				DataStr += "<loc>" + URL + "/Page/" + Item["Label"].ToString() + ".aspx</loc>\n";
+				DataStr += "<loc>" + URL + "/Page/" + Function.URLEncode(Function.HTMLDecode(Item["Label"].ToString())) + ".aspx</loc>\n";
 				
 				DataStr += "<lastmod>" + System.DateTime.Now.ToString(DateFormat, DateTimeFormatInfo.InvariantInfo) + "</lastmod>\n";
 				
