@@ -32,9 +32,6 @@ namespace Valretia.Web.Manage
                     string SQL = string.Empty;
 
                     string CategoryID = Function.POST("CategoryID");
-                    string CategorySorting = Function.POST("CategorySorting");
-                    string CategoryCaption = Function.POST("CategoryCaption");
-                    string CategoryLabel = Function.POST("CategoryLabel");
 
                     // The four fields arrive with one value per rendered row, taken apart as
                     // posted so that a comma in a caption stays in it; the i-th value of each
