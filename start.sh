@@ -2,18 +2,18 @@
 # Builds the site and serves it on http://127.0.0.1:$PORT/ with fastcgi-mono-server4 behind nginx,
 # in the foreground; Ctrl-C (or TERM) stops both servers.
 #   PORT     the address's port (default 8080); the FastCGI server listens on PORT+1
-#   WEBROOT  the web root to serve (default 002_ValretiaPage beside this script)
+#   WEBROOT  the web root to serve (default Valretia.Page beside this script)
 #   RUNDIR   where nginx's config, pid, logs and temp files go (default run/ beside this script)
 #   NOBUILD  set to 1 to skip the build
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
 PORT=${PORT:-8080}
-WEBROOT=$(cd "${WEBROOT:-$here/002_ValretiaPage}" && pwd)
+WEBROOT=$(cd "${WEBROOT:-$here/Valretia.Page}" && pwd)
 RUNDIR=${RUNDIR:-$here/run}
 FCGIPORT=$((PORT + 1))
 
 if [ "${NOBUILD:-0}" != 1 ]; then
-  dotnet build "$here/002_ValretiaPage/Valretia.Page.csproj" -nologo -v q
+  dotnet build "$here/Valretia.Page/Valretia.Page.csproj" -nologo -v q
 fi
 
 # The folders the code writes into, and the live database from the schema when it is missing.

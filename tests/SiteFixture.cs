@@ -32,7 +32,7 @@ namespace Valretia.Tests
                 Root = Path.GetDirectoryName(Root.TrimEnd('/'));
             work = Path.Combine(Path.GetTempPath(), "valretia-test-" + Guid.NewGuid().ToString("N"));
             WebRoot = Path.Combine(work, "web");
-            Copy(Path.Combine(Root, "002_ValretiaPage"), WebRoot);
+            Copy(Path.Combine(Root, "Valretia.Page"), WebRoot);
             int port = FreePort();
             BaseUrl = "http://127.0.0.1:" + port;
             ProcessStartInfo start = new ProcessStartInfo("bash", "start.sh") { WorkingDirectory = Root, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
