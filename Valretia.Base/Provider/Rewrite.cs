@@ -49,20 +49,20 @@ namespace Valretia.Base.Provider
                     //读取look节点值
                     string look = "";
                     string to = "";
-                    XPathNodeIterator look_With_Namespaces = nav.Select("look");
-                    while (look_With_Namespaces.MoveNext())
+                    XPathNodeIterator childIterator = nav.Select("look");
+                    while (childIterator.MoveNext())
                     {
                         //获取look节点值
-                        look = look_With_Namespaces.Current.Value;
+                        look = childIterator.Current.Value;
                         // Only the first look and to child of each rule is used; a rule missing
                         // either is skipped.
                         break;
                     }
-                    look_With_Namespaces = nav.Select("to");
-                    while (look_With_Namespaces.MoveNext())
+                    childIterator = nav.Select("to");
+                    while (childIterator.MoveNext())
                     {
                         //获取to节点值
-                        to = look_With_Namespaces.Current.Value;
+                        to = childIterator.Current.Value;
                         break;
                     }
                     if (look != "" && to != "")
