@@ -154,32 +154,32 @@ namespace Valretia.Page
                     // This case and the ones below it ignore the InitHandle result and do not call
                     // ReplaceDisplay. Each handler writes its own output without the master
                     // template.
-                    string getHandleValue = Web.Usual.Global.InitHandle();
+                    Web.Usual.Global.InitHandle();
                     Web.Usual.Handle.Display();
                     break;
                 //Feed订阅
                 case "Feed":           
-                    string getFeedValue = Web.Usual.Global.InitHandle();
+                    Web.Usual.Global.InitHandle();
                     Web.Usual.Feed.Display();
                     break;
                 //TrackBack接口
                 case "Trackback":
-                    string getTrackbackValue = Web.Usual.Global.InitHandle();
+                    Web.Usual.Global.InitHandle();
                     Web.Usual.Trackback.Display();
                     break;
                 //JS调用文章列表
                 case "JS":
-                    string getJSValue = Web.Usual.Global.InitHandle();
+                    Web.Usual.Global.InitHandle();
                     Web.Usual.JS.Display();
                     break;
                 //Sitemap接口
                 case "Sitemap":
-                    string getSitemapValue = Web.Usual.Global.InitHandle();
+                    Web.Usual.Global.InitHandle();
                     Web.Usual.Sitemap.Display();
                     break;
                 // The admin area renders through its own handler rather than the site template.
                 case "Manage":
-                    string getManageValue = Web.Usual.Global.InitHandle();
+                    Web.Usual.Global.InitHandle();
                     Web.Manage.Global.Display();
                     break;
                 default:
@@ -427,12 +427,10 @@ namespace Valretia.Page
         {
             string ret = "";
             string content = Function.GetFileContent(filePath);
-            // Only verified comments on open articles are taken, newest first, up to pageSize. The
-            // result table is registered under the category table name, and the loop below must
-            // read that same name.
+            // Only verified comments on open articles are taken, newest first, up to pageSize.
             DataSet ds = Function.GetDS(@"SELECT * FROM [" + Global.TableName_Comment + "],[" + Global.TableName_Article + "] WHERE (" + Global.TableName_Article + ".Closed = 0) AND (" +
-                Global.TableName_Comment + ".ArticleID = " + Global.TableName_Article + ".ID) AND " + Global.TableName_Comment + ".Verify <> 0 ORDER BY " + Global.TableName_Comment + ".Publish DESC", 0, pageSize, Global.TableName_Category);
-            foreach (DataRow dr in ds.Tables[Global.TableName_Category].Rows)
+                Global.TableName_Comment + ".ArticleID = " + Global.TableName_Article + ".ID) AND " + Global.TableName_Comment + ".Verify <> 0 ORDER BY " + Global.TableName_Comment + ".Publish DESC", 0, pageSize, Global.TableName_Comment);
+            foreach (DataRow dr in ds.Tables[Global.TableName_Comment].Rows)
             {
                 //链接替换
                 string[] sTag = { "Comment.ID", "Comment.Author", "Comment.Title", "Comment.Mail", "Comment.URL", "Comment.Content", "Comment.Content.Exp", "Comment.Reply", "Comment.Publish",
