@@ -103,9 +103,9 @@ namespace Valretia.Web.Usual
 				{
 					foreach (string Tag in Item["Tag"].ToString().Split(','))
 					{
-						string[] Temps1 = { "Tag.Name" };
-						string[] Temps2 = { Tag };
-						TagList += Function.LotReplace(TempTagList, Temps1, Temps2);
+						string[] TagKeys = { "Tag.Name" };
+						string[] TagVals = { Tag };
+						TagList += Function.LotReplace(TempTagList, TagKeys, TagVals);
 					}
 				}
 				catch
@@ -153,10 +153,10 @@ namespace Valretia.Web.Usual
 					Item["Reader"].ToString(),
 					Item["Vote"].ToString(),
 					Item["Publish"].ToString(),
-					Publishs[0].ToString(),
-					Publishs[1].ToString(),
-					Publishs[2].ToString(),
-					Publishs[3].ToString(),
+					Publishs[0],
+					Publishs[1],
+					Publishs[2],
+					Publishs[3],
 					Item["CategoryID"].ToString(),
 					Item["CategoryCaption"].ToString(),
 					Item["CategoryLabel"].ToString(),
@@ -248,9 +248,7 @@ namespace Valretia.Web.Usual
 
 			string[] Next = { "", "", "", "", "", "", "" };
 
-			DataSet PRE = new DataSet();
-
-			PRE = Function.GetDS
+			DataSet PRE = Function.GetDS
 			(
 				"SELECT [ID], [Label], [Caption], [Author], [Publish], [Reader], [Vote] FROM [" + Global.TableName_Article + "] WHERE [Publish] < '" + now.Replace("'", "''") + "' AND [Closed] = 0 ORDER BY [Publish] DESC",
 				0,
@@ -271,9 +269,7 @@ namespace Valretia.Web.Usual
 
 			PRE.Reset();
 
-			DataSet NEX = new DataSet();
-
-			NEX = Function.GetDS
+			DataSet NEX = Function.GetDS
 			(
 				"SELECT [ID], [Label], [Caption], [Author], [Publish], [Reader], [Vote] FROM [" + Global.TableName_Article + "] WHERE [Publish] > '" + now.Replace("'", "''") + "' AND [Closed] = 0 ORDER BY [Publish] ASC",
 				0,
@@ -306,9 +302,9 @@ namespace Valretia.Web.Usual
 				{
 					foreach (string Tag in Item["Tag"].ToString().Split(','))
 					{
-						string[] Temps1 = { "Tag.Name" };
-						string[] Temps2 = { Tag };
-						TagList += Function.LotReplace(TempTagList, Temps1, Temps2);
+						string[] TagKeys = { "Tag.Name" };
+						string[] TagVals = { Tag };
+						TagList += Function.LotReplace(TempTagList, TagKeys, TagVals);
 					}
 				}
 				catch
@@ -356,23 +352,23 @@ namespace Valretia.Web.Usual
 				{
 					URL,
 
-					Pre[2].ToString() != "" ? "<a href=\"" + Global.ConfigAppPath + "Article/" + (Pre[1].ToString() != "" ? Pre[1].ToString() : Pre[0].ToString()) + ".aspx\" title=\"" + Pre[2].ToString() + "\">上一篇</a>" : "没有了",
-					Pre[0].ToString(),
-					Pre[1].ToString(),
-					Pre[2].ToString(),
-					Pre[3].ToString(),
-					Pre[4].ToString(),
-					Pre[5].ToString(),
-					Pre[6].ToString(),
+					Pre[2] != "" ? "<a href=\"" + Global.ConfigAppPath + "Article/" + (Pre[1] != "" ? Pre[1] : Pre[0]) + ".aspx\" title=\"" + Pre[2] + "\">上一篇</a>" : "没有了",
+					Pre[0],
+					Pre[1],
+					Pre[2],
+					Pre[3],
+					Pre[4],
+					Pre[5],
+					Pre[6],
 
-					Next[2].ToString() != "" ? "<a href=\"" + Global.ConfigAppPath + "Article/" + (Next[1].ToString() != "" ? Next[1].ToString() : Next[0].ToString()) + ".aspx\" title=\"" + Next[2].ToString() + "\">下一篇</a>" : "没有了",
-					Next[0].ToString(),
-					Next[1].ToString(),
-					Next[2].ToString(),
-					Next[3].ToString(),
-					Next[4].ToString(),
-					Next[5].ToString(),
-					Next[6].ToString(),
+					Next[2] != "" ? "<a href=\"" + Global.ConfigAppPath + "Article/" + (Next[1] != "" ? Next[1] : Next[0]) + ".aspx\" title=\"" + Next[2] + "\">下一篇</a>" : "没有了",
+					Next[0],
+					Next[1],
+					Next[2],
+					Next[3],
+					Next[4],
+					Next[5],
+					Next[6],
 
 					Item["ID"].ToString(),
 					Item["Label"].ToString(),

@@ -35,19 +35,19 @@ namespace Valretia.Web.Usual
             {
                 thisPage = 1;
             }
-            long pageNum2 = Function.Intval(Global.GetSetting("CommentNum"));
-            if (pageNum2 < 1)
+            long pageSize = Function.Intval(Global.GetSetting("CommentNum"));
+            if (pageSize < 1)
             {
-                pageNum2 = 1;
+                pageSize = 1;
             }
-            long getNum = (thisPage - 1) * pageNum2;
+            long getNum = (thisPage - 1) * pageSize;
 
             strWhere += " WHERE [ArticleID] = " + articleID.ToString() + " AND [Verify] <> 0";
 
-            DataSet CommentDataSet = Function.GetDS("SELECT * FROM [" + Global.TableName_Comment + "]" + strWhere + " ORDER BY [Publish] DESC", getNum, pageNum2, Global.TableName_Comment);
+            DataSet CommentDataSet = Function.GetDS("SELECT * FROM [" + Global.TableName_Comment + "]" + strWhere + " ORDER BY [Publish] DESC", getNum, pageSize, Global.TableName_Comment);
             string[] strCommentReplacedFrom = { "Comment.ID", "Comment.Author", "Comment.Mail", "Comment.URL", "Comment.Content", "Comment.Reply", "Comment.Publish", "Gravatar.ID" };
             string[] strCommentReplacedTo = { "", "", "", "", "", "", "", "" };
-            foreach (DataRow CommentDataSet_Tables_Comment_Rows in CommentDataSet.Tables[Global.TableName_Comment].Rows)
+            foreach (DataRow dr in CommentDataSet.Tables[Global.TableName_Comment].Rows)
             {
                 strCommentReplacedFrom[0] = "Comment.ID";
                 strCommentReplacedFrom[1] = "Comment.Author";
@@ -58,21 +58,21 @@ namespace Valretia.Web.Usual
                 strCommentReplacedFrom[6] = "Comment.Publish";
                 strCommentReplacedFrom[7] = "Gravatar.ID";
 
-                strCommentReplacedTo[0] = CommentDataSet_Tables_Comment_Rows["ID"].ToString();
-                strCommentReplacedTo[1] = CommentDataSet_Tables_Comment_Rows["Author"].ToString();
-                strCommentReplacedTo[2] = CommentDataSet_Tables_Comment_Rows["Mail"].ToString();
-                strCommentReplacedTo[3] = CommentDataSet_Tables_Comment_Rows["URL"].ToString();
-                strCommentReplacedTo[4] = CommentDataSet_Tables_Comment_Rows["Content"].ToString();
-                strCommentReplacedTo[5] = CommentDataSet_Tables_Comment_Rows["Reply"].ToString();
-                strCommentReplacedTo[6] = CommentDataSet_Tables_Comment_Rows["Publish"].ToString();
-                strCommentReplacedTo[7] = Function.GetGravatarID(CommentDataSet_Tables_Comment_Rows["Mail"].ToString());
+                strCommentReplacedTo[0] = dr["ID"].ToString();
+                strCommentReplacedTo[1] = dr["Author"].ToString();
+                strCommentReplacedTo[2] = dr["Mail"].ToString();
+                strCommentReplacedTo[3] = dr["URL"].ToString();
+                strCommentReplacedTo[4] = dr["Content"].ToString();
+                strCommentReplacedTo[5] = dr["Reply"].ToString();
+                strCommentReplacedTo[6] = dr["Publish"].ToString();
+                strCommentReplacedTo[7] = Function.GetGravatarID(dr["Mail"].ToString());
 
                 strReturn += Function.LotReplace(strCommentTemplate, strCommentReplacedFrom, strCommentReplacedTo);
             }
 
             CommentDataSet.Dispose();
 
-            string strTemplate = Function.GetFileContent("Theme/" + strThemeKey + "/Sub/Pages.config").Replace("{Pages}", Function.GetPages(Function.Intval(Function.ExecuteScalar("SELECT COUNT(*) FROM [" + Global.TableName_Comment + "]" + strWhere).ToString()), thisPage, pageNum2, "javascript:GetComment(" + articleID.ToString() + ", {P});"));
+            string strTemplate = Function.GetFileContent("Theme/" + strThemeKey + "/Sub/Pages.config").Replace("{Pages}", Function.GetPages(Function.Intval(Function.ExecuteScalar("SELECT COUNT(*) FROM [" + Global.TableName_Comment + "]" + strWhere).ToString()), thisPage, pageSize, "javascript:GetComment(" + articleID.ToString() + ", {P});"));
 
             strReturn = strTemplate + strReturn + strTemplate;
 

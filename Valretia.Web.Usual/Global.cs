@@ -17,7 +17,7 @@ namespace Valretia.Web.Usual
             long lngFastMaxSec = 2; //允许刷新的最小时间间隔（秒）
             if (Function.Intval(Function.SessionGet("visit")) > 0)
             {
-                if (DateTime.Now.Ticks - Function.Intval(Function.SessionGet("visit")) < lngFastMaxSec * 10000000)
+                if (DateTime.Now.Ticks - Function.Intval(Function.SessionGet("visit")) < lngFastMaxSec * TimeSpan.TicksPerSecond)
                 {
                     Function.SessionSet("visit", DateTime.Now.Ticks.ToString());
                     strResult += "<meta http-equiv=\"refresh\" content=\"" + lngFastMaxSec + "\" />";

@@ -46,7 +46,7 @@ namespace Valretia.Web.Usual
             DataSet GuestBookDataSet = Function.GetDS("SELECT * FROM [" + Global.TableName_GuestBook + "]" + strWhere + " ORDER BY [Publish] DESC", getNum, pageNum, Global.TableName_GuestBook);
             string[] strGuestBookReplacedFrom = { "GuestBook.ID", "GuestBook.Author", "GuestBook.Mail", "GuestBook.URL", "GuestBook.Content", "GuestBook.Reply", "GuestBook.Publish", "Gravatar.ID" };
             string[] strGuestBookReplacedTo = { "", "", "", "", "", "", "", "" };
-            foreach (DataRow GuestBookDataSet_Tables_GuestBook_Rows in GuestBookDataSet.Tables[Global.TableName_GuestBook].Rows)
+            foreach (DataRow dr in GuestBookDataSet.Tables[Global.TableName_GuestBook].Rows)
             {
                 strGuestBookReplacedFrom[0] = "GuestBook.ID";
                 strGuestBookReplacedFrom[1] = "GuestBook.Author";
@@ -57,20 +57,20 @@ namespace Valretia.Web.Usual
                 strGuestBookReplacedFrom[6] = "GuestBook.Publish";
                 strGuestBookReplacedFrom[7] = "Gravatar.ID";
 
-                strGuestBookReplacedTo[0] = GuestBookDataSet_Tables_GuestBook_Rows["ID"].ToString();
-                strGuestBookReplacedTo[1] = GuestBookDataSet_Tables_GuestBook_Rows["Author"].ToString();
-                strGuestBookReplacedTo[2] = GuestBookDataSet_Tables_GuestBook_Rows["Mail"].ToString();
-                strGuestBookReplacedTo[3] = GuestBookDataSet_Tables_GuestBook_Rows["URL"].ToString();
-                strGuestBookReplacedTo[4] = GuestBookDataSet_Tables_GuestBook_Rows["Content"].ToString().Replace("\r\n", "<br />");
-                strGuestBookReplacedTo[5] = GuestBookDataSet_Tables_GuestBook_Rows["Reply"].ToString();
-                strGuestBookReplacedTo[6] = GuestBookDataSet_Tables_GuestBook_Rows["Publish"].ToString();
-                strGuestBookReplacedTo[7] = Function.GetGravatarID(GuestBookDataSet_Tables_GuestBook_Rows["Mail"].ToString());
+                strGuestBookReplacedTo[0] = dr["ID"].ToString();
+                strGuestBookReplacedTo[1] = dr["Author"].ToString();
+                strGuestBookReplacedTo[2] = dr["Mail"].ToString();
+                strGuestBookReplacedTo[3] = dr["URL"].ToString();
+                strGuestBookReplacedTo[4] = dr["Content"].ToString().Replace("\r\n", "<br />");
+                strGuestBookReplacedTo[5] = dr["Reply"].ToString();
+                strGuestBookReplacedTo[6] = dr["Publish"].ToString();
+                strGuestBookReplacedTo[7] = Function.GetGravatarID(dr["Mail"].ToString());
 
                 strReturn += Function.LotReplace(strGuestBookTemplate, strGuestBookReplacedFrom, strGuestBookReplacedTo);
             }
             GuestBookDataSet.Dispose();
 
-            strReturn += Function.GetFileContent("Theme/" + strThemeKey + "/Sub/Pages.config").Replace("{Pages}", Function.GetPages(Function.Intval(Function.ExecuteScalar("SELECT COUNT(*) FROM [" + Global.TableName_GuestBook + "]" + strWhere).ToString()), (long)thisPage, pageNum, "javascript:GetGuestBook({P});"));
+            strReturn += Function.GetFileContent("Theme/" + strThemeKey + "/Sub/Pages.config").Replace("{Pages}", Function.GetPages(Function.Intval(Function.ExecuteScalar("SELECT COUNT(*) FROM [" + Global.TableName_GuestBook + "]" + strWhere).ToString()), thisPage, pageNum, "javascript:GetGuestBook({P});"));
 
             return strReturn;
         }
@@ -81,10 +81,10 @@ namespace Valretia.Web.Usual
 
             string strReturn = string.Empty;
 
-            string strCommentTemplate = Function.GetFileContent("Theme/" + strThemeKey + "/Sub/Post_GuestBook.config");
-            string[] strCommentReplacedFrom = { "Post.Author", "Post.Mail", "Post.URL" };
-            string[] strCommentReplacedTo = { Function.CookieGet("GuestAuthor"), Function.CookieGet("GuestMail"), Function.CookieGet("GuestURL") };
-            strReturn += Function.LotReplace(strCommentTemplate, strCommentReplacedFrom, strCommentReplacedTo);
+            string strPostTemplate = Function.GetFileContent("Theme/" + strThemeKey + "/Sub/Post_GuestBook.config");
+            string[] strPostReplacedFrom = { "Post.Author", "Post.Mail", "Post.URL" };
+            string[] strPostReplacedTo = { Function.CookieGet("GuestAuthor"), Function.CookieGet("GuestMail"), Function.CookieGet("GuestURL") };
+            strReturn += Function.LotReplace(strPostTemplate, strPostReplacedFrom, strPostReplacedTo);
 
             return strReturn;
         }

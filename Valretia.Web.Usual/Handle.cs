@@ -24,10 +24,10 @@ namespace Valretia.Web.Usual
                     break;
                 case "AddComment":
                     HttpContext.Current.Response.Write(AddComment());
-                    break; ;
+                    break;
                 case "GetComment":
                     HttpContext.Current.Response.Write(GetComment());
-                    break; ;
+                    break;
                 case "AddGuestBook":
                     HttpContext.Current.Response.Write(AddGuestBook());
                     break;

@@ -91,11 +91,10 @@ namespace Valretia.Web.Usual
                 string strTempTagTemplate = Function.GetFileContent("Theme/" + strThemeKey + "/Sub/Line_Tag.config");
                 try
                 {
-                    string[] strTags2 = dr["Tag"].ToString().Split(',');
-                    foreach (string strTag3 in strTags2)
+                    foreach (string strTag in dr["Tag"].ToString().Split(','))
                     {
                         string[] strReplacedFrom1 = { "Tag.Name" };
-                        string[] strReplacedTo1 = { strTag3 };
+                        string[] strReplacedTo1 = { strTag };
 
                         strTags += Function.LotReplace(strTempTagTemplate, strReplacedFrom1, strReplacedTo1);
                     }
@@ -114,13 +113,13 @@ namespace Valretia.Web.Usual
                 }
 
                 string[] strReplacedFrom = { "Article.ID", "Article.Label", "Article.Tag", "Article.Caption", "Article.Explain", "Article.Author", "Article.Reader", "Article.Vote", "Article.Publish", "Article.Publish.Year", "Article.Publish.Month", "Article.Publish.Day", "Article.Publish.Time", "Category.ID", "Category.Caption", "Category.Label" };
-                string[] strReplacedTo = { dr["ID"].ToString(), dr["Label"].ToString(), strTags, dr["Caption"].ToString(), (dr["Password"].ToString() != "" ? Article.getArticlePasswordCheckForm(Function.Intval(dr["ID"].ToString()), false) : dr["Explain"].ToString()), dr["Author"].ToString(), dr["Reader"].ToString(), dr["Vote"].ToString(), dr["Publish"].ToString(), YMDHIS[0].ToString(), YMDHIS[1].ToString(), YMDHIS[2].ToString(), YMDHIS[3].ToString(), dr["CategoryID"].ToString(), dr["CategoryCaption"].ToString(), dr["CategoryLabel"].ToString() };
+                string[] strReplacedTo = { dr["ID"].ToString(), dr["Label"].ToString(), strTags, dr["Caption"].ToString(), (dr["Password"].ToString() != "" ? Article.getArticlePasswordCheckForm(Function.Intval(dr["ID"].ToString()), false) : dr["Explain"].ToString()), dr["Author"].ToString(), dr["Reader"].ToString(), dr["Vote"].ToString(), dr["Publish"].ToString(), YMDHIS[0], YMDHIS[1], YMDHIS[2], YMDHIS[3], dr["CategoryID"].ToString(), dr["CategoryCaption"].ToString(), dr["CategoryLabel"].ToString() };
 
                 strReturn += Function.LotReplace(strTemplate, strReplacedFrom, strReplacedTo);
             }
             ds.Dispose();
 
-            strReturn += Function.GetFileContent("Theme/" + strThemeKey + "/Sub/Pages.config").Replace("{Pages}", Function.GetPages(Function.Intval(Function.ExecuteScalar("SELECT COUNT(*) FROM [" + Global.TableName_Article + "]" + strWhere).ToString()), (long)thisPage, pageNum, Global.ConfigAppPath + "Tag/" + strTempTag + "_{P}.aspx"));
+            strReturn += Function.GetFileContent("Theme/" + strThemeKey + "/Sub/Pages.config").Replace("{Pages}", Function.GetPages(Function.Intval(Function.ExecuteScalar("SELECT COUNT(*) FROM [" + Global.TableName_Article + "]" + strWhere).ToString()), thisPage, pageNum, Global.ConfigAppPath + "Tag/" + strTempTag + "_{P}.aspx"));
 
             return strReturn;
         }

@@ -20,7 +20,7 @@ namespace Valretia.Web.Usual
             str = str + "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n";
             str = str + "<response>\n";
             str = str + "<error>" + ((strPost == "") ? "0" : "1") + "</error>\n";
-            str = str + "<message>" + ((strPost == "") ? "发送 Trackback 成功！" : strPost.ToString()) + "</message>\n";
+            str = str + "<message>" + ((strPost == "") ? "发送 Trackback 成功！" : strPost) + "</message>\n";
             str = str + "</response>";
             HttpContext.Current.Response.Write(str);
         }
