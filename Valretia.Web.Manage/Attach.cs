@@ -133,14 +133,14 @@ namespace Valretia.Web.Manage
                 }
 
                 // 设置单页显示量
-                Int64 pageCount = 20;
+                Int64 pageSize = 20;
 
                 // 根据页数计算偏移页数
-                Int64 skip = (thisPage - 1) * pageCount;
+                Int64 skip = (thisPage - 1) * pageSize;
 
                 tmp += "<form method=\"post\" action=\"\">\n";
                 tmp += "<ul>\n";
-                DataSet ds = Function.GetDS("SELECT * FROM [" + Global.TableName_Attach + "] ORDER BY [ID] DESC", skip, pageCount, Global.TableName_Attach);
+                DataSet ds = Function.GetDS("SELECT * FROM [" + Global.TableName_Attach + "] ORDER BY [ID] DESC", skip, pageSize, Global.TableName_Attach);
                 foreach (DataRow dr in ds.Tables[Global.TableName_Attach].Rows)
                 {
                     try
@@ -159,7 +159,7 @@ namespace Valretia.Web.Manage
                 tmp += "</form>\n";
 
                 // 分页行
-                tmp += "<div class=\"Pages\">" + Function.GetPages(Function.Intval(Function.ExecuteScalar("SELECT COUNT(*) FROM [" + Global.TableName_Attach + "]").ToString()), thisPage, pageCount, "?Action=Attach&amp;Page={P}") + "</div>\n";
+                tmp += "<div class=\"Pages\">" + Function.GetPages(Function.Intval(Function.ExecuteScalar("SELECT COUNT(*) FROM [" + Global.TableName_Attach + "]").ToString()), thisPage, pageSize, "?Action=Attach&amp;Page={P}") + "</div>\n";
             }
 
             tmp += "</div>\n";

@@ -107,23 +107,22 @@ namespace Valretia.Web.Manage
                     {
                         string SQL = "";
 
-                        // Despite its name, this collects article IDs. It starts with "0" so the
-                        // IN list is never empty when the chosen categories have no articles, e.g.
-                        // "0,15,16".
-                        string CategoryIDList = "0";
+                        // The article IDs start with "0" so the IN list is never empty when the
+                        // chosen categories have no articles, e.g. "0,15,16".
+                        string ArticleIDList = "0";
 
                         System.Data.DataSet ds2 = Function.GetDS("SELECT * FROM [" + Valretia.Base.Global.TableName_Article + "] WHERE [Category] IN (" + Function.HTMLEncode(SelectBox) + ")", Valretia.Base.Global.TableName_Article);
 
                         foreach (System.Data.DataRow dr in ds2.Tables[Valretia.Base.Global.TableName_Article].Rows)
                         {
-                            CategoryIDList += "," + dr["ID"].ToString();
+                            ArticleIDList += "," + dr["ID"].ToString();
                         }
 
                         ds2.Dispose();
 
                         // Comments are found through article IDs, so they are deleted first.
                         // Articles come next, then the categories themselves.
-                        SQL += "DELETE FROM [" + Valretia.Base.Global.TableName_Comment + "] WHERE [ArticleID] IN (" + CategoryIDList + ");";
+                        SQL += "DELETE FROM [" + Valretia.Base.Global.TableName_Comment + "] WHERE [ArticleID] IN (" + ArticleIDList + ");";
                         SQL += "DELETE FROM [" + Valretia.Base.Global.TableName_Article + "] WHERE [Category] IN (" + Function.HTMLEncode(SelectBox) + ");";
                         SQL += "DELETE FROM [" + Valretia.Base.Global.TableName_Category + "] WHERE [ID] IN (" + Function.HTMLEncode(SelectBox) + ");";
 
@@ -164,14 +163,14 @@ namespace Valretia.Web.Manage
                 }
 
                 long PageSize = 20;
-                long PageID = (Page - 1) * PageSize;
+                long PageStart = (Page - 1) * PageSize;
                 
                 // Each row posts its ID, sorting, caption and label under shared names, which the
                 // Submit branch splits back apart by position.
                 RetStr += "<form method=\"post\" action\"\">\n";
                 RetStr += "<ul>\n";
 
-                System.Data.DataSet ds2 = Function.GetDS("SELECT * FROM [" + Valretia.Base.Global.TableName_Category + "] ORDER BY [Sorting] ASC", PageID, PageSize, Valretia.Base.Global.TableName_Category);
+                System.Data.DataSet ds2 = Function.GetDS("SELECT * FROM [" + Valretia.Base.Global.TableName_Category + "] ORDER BY [Sorting] ASC", PageStart, PageSize, Valretia.Base.Global.TableName_Category);
 
                 foreach (System.Data.DataRow dr in ds2.Tables[Valretia.Base.Global.TableName_Category].Rows)
                 {

@@ -19,10 +19,7 @@ namespace Valretia.Web.Manage
 			string sUserName = Function.CookieGet("Manager_UserName");
 			string sPassword = Function.CookieGet("Manager_Password");
 
-			string Table_Member = Valretia.Base.Global.TableName_Member;
-			string Column_Member_ID = "ID";
-
-			return Function.Intval (Function.GetField (Table_Member, Column_Member_ID, "[UserName] = '" + SqlText (Function.HTMLEncode (sUserName)) + "' AND [Password] = '" + SqlText (sPassword) + "'"));
+			return Function.Intval (Function.GetField (Valretia.Base.Global.TableName_Member, "ID", "[UserName] = '" + SqlText (Function.HTMLEncode (sUserName)) + "' AND [Password] = '" + SqlText (sPassword) + "'"));
 		}
 
 		private static string SqlText (string value)
@@ -174,16 +171,11 @@ namespace Valretia.Web.Manage
 		private static string InitMain ()
 		{
 			string strReturn = "";
-			string Strings_Action = Function.GET ("Action");
-
 			long UserID = CheckManager ();
 
 			if (UserID != 0)
 			{
-				string Strings_Value;
-				long Numbs_Value;
-
-				switch (Strings_Action)
+				switch (Function.GET ("Action"))
 				{
 					case "Update":
 						strReturn += Update ();
@@ -207,8 +199,7 @@ namespace Valretia.Web.Manage
 						strReturn += Theme.Edit ();
 						break;
 					case "ThemePost":
-						Strings_Value = Function.GET ("FileName");
-						strReturn += Theme.Post (Strings_Value, Function.Intval (Function.GET ("Mode")));
+						strReturn += Theme.Post (Function.GET ("FileName"), Function.Intval (Function.GET ("Mode")));
 						break;
 					case "ThemeInstall":
 						strReturn += Theme.Install ();
@@ -223,22 +214,19 @@ namespace Valretia.Web.Manage
 						strReturn += Article.List ();
 						break;
 					case "ArticlePost":
-						Numbs_Value = Function.Intval (Function.GET ("ID"));
-						strReturn += Article.Post (Numbs_Value);
+						strReturn += Article.Post (Function.Intval (Function.GET ("ID")));
 						break;
 					case "Trackback":
 						strReturn += Trackback.Operate ();
 						break;
 					case "SendTrackback":
-						Numbs_Value = Function.Intval (Function.GET ("ID"));
-						strReturn += Article.SendTrackback (Numbs_Value);
+						strReturn += Article.SendTrackback (Function.Intval (Function.GET ("ID")));
 						break;
 					case "Page":
 						strReturn += Page.List ();
 						break;
 					case "PagePost":
-						Numbs_Value = Function.Intval (Function.GET ("ID"));
-						strReturn += Page.Post (Numbs_Value);
+						strReturn += Page.Post (Function.Intval (Function.GET ("ID")));
 						break;
 					case "Category":
 						strReturn += Category.Operate ();
@@ -253,8 +241,7 @@ namespace Valretia.Web.Manage
 						strReturn += Comment.List ();
 						break;
 					case "CommentReply":
-						Numbs_Value = Function.Intval (Function.GET ("ID"));
-						strReturn += Comment.Reply (Numbs_Value);
+						strReturn += Comment.Reply (Function.Intval (Function.GET ("ID")));
 						break;
 					case "Fellow":
 						strReturn += Fellow.Operate ();
@@ -269,8 +256,7 @@ namespace Valretia.Web.Manage
 						strReturn += GuestBook.List ();
 						break;
 					case "GuestBookReply":
-						Numbs_Value = Function.Intval (Function.GET ("ID"));
-						strReturn += GuestBook.Reply (Numbs_Value);
+						strReturn += GuestBook.Reply (Function.Intval (Function.GET ("ID")));
 						break;
 					case "OperateLog":
 						strReturn += Safe.List ();
@@ -295,15 +281,13 @@ namespace Valretia.Web.Manage
 		{
 			try
 			{
-				 string _IP = Function.GetIPAddress ();
-
 				string strSQL = "";
 				strSQL += "INSERT INTO [" + Valretia.Base.Global.TableName_OperateLog + "] ";
 				strSQL += "([Member],[URI],[Message],[IP],[Publish]) VALUES ('";
 				strSQL += SqlText (Function.CookieGet ("Manager_UserName")) + "','";
 				strSQL += SqlText (HttpContext.Current.Request.Url.AbsoluteUri) + "','";
 				strSQL += SqlText (message) + "','";
-				strSQL += SqlText (_IP) + "','";
+				strSQL += SqlText (Function.GetIPAddress ()) + "','";
 				strSQL += Function.GetNow() + "')";
 
 				Function.ExecuteNonQuery (strSQL);
@@ -685,7 +669,7 @@ namespace Valretia.Web.Manage
 
 		private static bool CheckFileExt (string fileExt)
 		{
-			bool CheckFileExt = false;
+			bool IsAllowed = false;
 
 			// 配置文件
 			string _FileExt = Valretia.Base.Global.GetSetting ("FileExt");
@@ -695,17 +679,17 @@ namespace Valretia.Web.Manage
 			{
 				if (fileExt.ToUpper () == _fileExt.ToUpper ())
 				{
-					CheckFileExt = true;
+					IsAllowed = true;
 					break;
 				}
 			}
 
-			return CheckFileExt;
+			return IsAllowed;
 		}
 
 		private static bool CheckIsImage (string fileExt)
 		{
-			bool CheckFileExt = false;
+			bool IsImage = false;
 
 			string _FileExt = ".JPG,.JPEG,.PNG,.GIF,.BMP,.TIFF,.SVG,.WMF";
 
@@ -714,12 +698,12 @@ namespace Valretia.Web.Manage
 			{
 				if (fileExt.ToUpper () == _fileExt.ToUpper ())
 				{
-					CheckFileExt = true;
+					IsImage = true;
 					break;
 				}
 			}
 
-			return CheckFileExt;
+			return IsImage;
 		}
 	}
 }

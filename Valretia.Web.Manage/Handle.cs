@@ -20,9 +20,7 @@ namespace Valretia.Web.Manage
             string R = "";
 
             #region 常用管理处理
-            string JOB= Function.GET("Job");
-
-            switch (JOB)
+            switch (Function.GET("Job"))
             {
                 case "AutoSave":
                     try

@@ -166,12 +166,12 @@ namespace Valretia.Web.Manage
 
                     long PageSize = 20;
                     // Number of rows to skip, e.g. Page 3 with PageSize 20 gives 40.
-                    long PageID = (Page - 1) * PageSize;
+                    long PageStart = (Page - 1) * PageSize;
 
                     RetStr += "<form method=\"post\" action=\"\">\n";
                     RetStr += "<ul>\n";
 
-                    System.Data.DataSet ds2 = Function.GetDS("SELECT * FROM [" + Valretia.Base.Global.TableName_Member + "] ORDER BY [Grade] DESC,[UserName] ASC", PageID, PageSize, Valretia.Base.Global.TableName_Member);
+                    System.Data.DataSet ds2 = Function.GetDS("SELECT * FROM [" + Valretia.Base.Global.TableName_Member + "] ORDER BY [Grade] DESC,[UserName] ASC", PageStart, PageSize, Valretia.Base.Global.TableName_Member);
 
                     foreach (System.Data.DataRow dr in ds2.Tables[Valretia.Base.Global.TableName_Member].Rows)
                     {

@@ -36,7 +36,7 @@ namespace Valretia.Web.Manage
             else {
                 // An empty Name means the form adds new tags, and a non-empty one means it renames
                 // that tag.
-                string g_Name = Function.GET("Name");
+                string OldName = Function.GET("Name");
                 if (Function.POST("Submit")!="") {
                     Result += "<ul>\n";
                     string ErrMsg = "";
@@ -54,7 +54,7 @@ namespace Valretia.Web.Manage
                     }
                     else {
                         try {
-                            if (g_Name=="") {
+                            if (OldName=="") {
                                 // When adding, the text is split on commas, so "a,b" adds two tags
                                 // in one submit.
                                 Valretia.Base.TagOperate.Insert(TagName.Split(new char[] {','}));
@@ -62,7 +62,7 @@ namespace Valretia.Web.Manage
                             else {
                                 // When renaming, the whole text is used as one name, commas
                                 // included; Name holds the stored, encoded form.
-                                Valretia.Base.TagOperate.Update(Function.HTMLDecode(g_Name), TagName);
+                                Valretia.Base.TagOperate.Update(Function.HTMLDecode(OldName), TagName);
                             }
                             Valretia.Base.Global.ReStatistics(false);
                             // The name is HTML-encoded because the log message may be shown as
@@ -79,10 +79,10 @@ namespace Valretia.Web.Manage
                 else {
                     string NowName = "";
                     // If no row matches, NowName stays empty and the form opens blank.
-                    if (g_Name!="") {
+                    if (OldName!="") {
                         // Single quotes are doubled so the name stays inside the SQL string
                         // literal.
-                        DataSet ds = Function.GetDS("SELECT * FROM [" + Valretia.Base.Global.TableName_Tag + "] WHERE [Name] = '" + g_Name.Replace("'", "''") + "'", 0, 1, Valretia.Base.Global.TableName_Tag);
+                        DataSet ds = Function.GetDS("SELECT * FROM [" + Valretia.Base.Global.TableName_Tag + "] WHERE [Name] = '" + OldName.Replace("'", "''") + "'", 0, 1, Valretia.Base.Global.TableName_Tag);
                         foreach (DataRow dr in ds.Tables[Valretia.Base.Global.TableName_Tag].Rows) {
                             NowName = dr["Name"].ToString();
                         }

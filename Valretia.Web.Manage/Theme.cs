@@ -70,12 +70,10 @@ namespace Valretia.Web.Manage
                 try
                 {
                     string[] themeList = Directory.GetDirectories(System.Web.HttpContext.Current.Server.MapPath("Theme/"));
-                    string themePath;
                     string themeName;
 
-                    foreach (string td in themeList)
+                    foreach (string themePath in themeList)
                     {
-                        themePath = td;
                         themeName = Function.GetBaseName(themePath);
                         
                         tmp += "<option value=\"" + themeName + "\"" + (themeName == nowTheme ? " selected=\"selected\" style=\"background-color:#000000;color:#FFFFFF;\"" : "") + ">" + themeName + "</option>\n";

@@ -70,12 +70,12 @@ namespace Valretia.Web.Manage
 
                 const long lPageSize = 20;
                 // Row offset of the first entry on the page, e.g. page 3 gives (3 - 1) * 20 = 40.
-                long lLimit = (lPage - 1) * lPageSize;
+                long lOffset = (lPage - 1) * lPageSize;
 
                 sBody += "<form method=\"post\" action=\"\">" + "\n";
                 sBody += "<ul>" + "\n";
 
-                var ds = Base.Function.GetDS("SELECT * FROM [" + Base.Global.TableName_Trackback + "] ORDER BY [Publish] DESC", lLimit, lPageSize, Base.Global.TableName_Trackback);
+                var ds = Base.Function.GetDS("SELECT * FROM [" + Base.Global.TableName_Trackback + "] ORDER BY [Publish] DESC", lOffset, lPageSize, Base.Global.TableName_Trackback);
                 foreach (System.Data.DataRow dr in ds.Tables[Base.Global.TableName_Trackback].Rows)
                 {
                     // A Success value of 0 shows as failed; any other integer shows as sent.
